@@ -1,0 +1,10 @@
+using System.Security.Cryptography;
+using static Altevio.B;
+
+namespace Altevio
+{
+    /// <summary>
+    /// Record equality compares the Ph array by reference, not by content.
+    /// </summary>
+    internal sealed record KeyRecord(string Line, string Algorithm, byte[] Ph);
+}
