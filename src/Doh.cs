@@ -37,7 +37,7 @@ internal static partial class Doh {
     private static readonly (string, int)[] V6Reserved = [
         ("::", 8), ("100::", 8), ("200::", 7), ("400::", 6), ("800::", 5), ("1000::", 4),
         ("4000::", 3), ("6000::", 3), ("8000::", 3), ("a000::", 3), ("c000::", 3), ("e000::", 4),
-        ("f000::", 5), ("f800::", 6), ("fe00::", 9),
+        ("f000::", 5), ("f800::", 6), ("fe00::", 9), ("fec0::", 10),
     ];
 
     private const int EdeOption = 15, EdeSynthesized = 29;

@@ -52,6 +52,38 @@ internal static class Keys
 
     // --- import ---
 
+    /// <summary>
+    /// Reads the PEM block that Export writes: "PRIVATE KEY", or "ENCRYPTED PRIVATE KEY" decrypted
+    /// with the passphrase first.
+    /// </summary>
+    public static PrivateKey Load(byte[] data, byte[]? passphrase)
+    {
+        ArgumentNullException.ThrowIfNull(data);
+        try
+        {
+            Match pem = PemBlock.Match(Encoding.ASCII.GetString(data));
+            if (!pem.Success) throw new FormatException("no PEM block found");
+            byte[] der = Convert.FromBase64String(pem.Groups[2].Value);
+            switch (pem.Groups[1].Value)
+            {
+                case "PRIVATE KEY":
+                    return FromPkcs8(der);
+                case "ENCRYPTED PRIVATE KEY":
+                    if (passphrase is null) throw new FormatException("the key is encrypted and no passphrase was given");
+                    byte[] plain = Decrypt(der, Secret(passphrase));
+                    try { return FromPkcs8(plain); }
+                    finally { CryptographicOperations.ZeroMemory(plain); }
+                default:
+                    throw new FormatException("unexpected PEM label " + pem.Groups[1].Value);
+            }
+        }
+        catch (Exception ex) when (ex is FormatException or CryptographicException or AsnContentException or AltevioFormatException)
+        {
+            throw new AltevioFormatException(
+                "Cannot load private key (wrong passphrase or unsupported key file): " + ex.Message, ex);
+        }
+    }
+
     static PrivateKey FromPkcs8(byte[] der)
     {
         // Accepts the seed form ([0] implicit octet string) or the both form (seed plus expanded
