@@ -28,14 +28,15 @@ internal static class Embed
     // ---- PNG ----------------------------------------------------------------
 
     private static readonly byte[] PngSignature = [137, 80, 78, 71, 13, 10, 26, 10];
-    private static readonly byte[] PngChunk = B.A("alteVio");
+    private static readonly byte[] PngChunk = B.A("alVo");
 
     // ---- JPEG ---------------------------------------------------------------
 
     // ALTEVIO is carried in APP15 segments tagged "ALTEVIO\0", each with a sequence
     // number and a segment count, placed at the end of the leading APPn segments.
     private static readonly byte[] JpegId = B.A("ALTEVIO\0");
-    private const int JpegChunk = 65526;
+    // A segment length counts itself (2), the ID and the sequence/count bytes (2), at most 65535.
+    private static readonly int JpegChunk = 65535 - 2 - JpegId.Length - 2;
 
     private static uint Crc32(byte[] d, int start, int len)
     {
@@ -77,7 +78,7 @@ internal static class Embed
 
     private static (byte[] Content, byte[] Payload) PngSplit(byte[] d)
     {
-        var found = PngChunks(d).Where(static c => c.Type == "alteVio").ToList();
+        var found = PngChunks(d).Where(static c => c.Type == "alVo").ToList();
         if (found.Count == 0) return (d, null);
         if (found.Count > 1) throw new AltevioEmbedException("Multiple ALTEVIO chunks in PNG");
         var (_, s, e) = found[0];
@@ -87,7 +88,7 @@ internal static class Embed
     private static byte[] PngInsert(byte[] content, byte[] payload)
     {
         var chunks = PngChunks(content);
-        if (chunks.Any(static c => c.Type == "alteVio")) throw UC("PNG already contains an ALTEVIO chunk");
+        if (chunks.Any(static c => c.Type == "alVo")) throw UC("PNG already contains an ALTEVIO chunk");
         byte[] body = B.Cat(PngChunk, payload);
         byte[] block = B.Cat(B.ToBe32(payload.Length), body, B.ToBe32(Crc32(body, 0, body.Length)));
         int at = chunks[^1].Start;
@@ -180,9 +181,9 @@ internal static class Embed
     // payloads are padded to an even length; an odd-length payload carries one
     // zero pad byte that the RIFF size also counts.  Chunk order, VP8X-flag
     // constraints and ALPH/ANMF structure are carried through verbatim.  The
-    // appended 'ALTEVIO' chunk is seen by every conforming WebP reader as an unknown
+    // appended 'ALTV' chunk is seen by every conforming WebP reader as an unknown
     // chunk type and must be ignored.
-    private static readonly byte[] WebpChunk = B.A("ALTEVIO");
+    private static readonly byte[] WebpChunk = B.A("ALTV");
 
     private static List<(string Type, int Start, int End, int Len)> WebpChunks(byte[] d)
     {
@@ -211,7 +212,7 @@ internal static class Embed
 
     private static (byte[] Content, byte[] Payload) WebpSplit(byte[] d)
     {
-        var found = WebpChunks(d).Where(c => c.Type == "ALTEVIO").ToList();
+        var found = WebpChunks(d).Where(c => c.Type == "ALTV").ToList();
         if (found.Count == 0) return (d, null);
         if (found.Count > 1) throw new AltevioEmbedException("Multiple ALTEVIO chunks in WebP");
         var (_, s, e, len) = found[0];
@@ -221,7 +222,7 @@ internal static class Embed
 
     private static byte[] WebpInsert(byte[] content, byte[] payload)
     {
-        if (WebpChunks(content).Any(c => c.Type == "ALTEVIO")) throw UC("WebP already contains an ALTEVIO chunk");
+        if (WebpChunks(content).Any(c => c.Type == "ALTV")) throw UC("WebP already contains an ALTEVIO chunk");
         byte[] pad = (payload.Length & 1) != 0 ? new byte[1] : [];
         byte[] block = B.Cat(WebpChunk, B.ToLe32(payload.Length), payload, pad);
         long riff = B.Le32(content, 4) + block.Length;
@@ -231,9 +232,9 @@ internal static class Embed
 
     // ---- GIF ----------------------------------------------------------------
 
-    // The GIF Application Extension labelled "ALTEVIO    1.0": eight identifier
+    // The GIF Application Extension labelled "ALTEVIO 1.0": eight identifier
     // bytes followed by the authentication code "1.0".
-    private static readonly byte[] GifAppId = B.A("ALTEVIO    1.0");
+    private static readonly byte[] GifAppId = B.A("ALTEVIO 1.0");
     // GIF (GIF87a or GIF89a) is a sequence of data blocks.  The ALTEVIO extension
     // is inserted directly before the trailer; every other block is validated
     // structurally and carried through verbatim.
@@ -296,7 +297,7 @@ internal static class Embed
                 if (label == 0xFF && d[p] == 11 && p + 12 <= d.Length &&
                     B.Eq(d, p + 1, p + 12, GifAppId))
                 {
-                    // Application extension "ALTEVIO    1.0": zero or more data
+                    // Application extension "ALTEVIO 1.0": zero or more data
                     // sub-blocks, carrying the complete LF-terminated block text.
                     p += 12;
                     var data = new List<byte[]>();
@@ -1111,7 +1112,7 @@ internal static class Embed
     // Reduced-profile JSON: a top-level object whose final "$altevio" member holds
     // the ALTEVIO records as an array of strings.
 
-    private static readonly byte[] JsonHint = B.A("");
+    private static readonly byte[] JsonHint = B.A("\"" + JsonKey + "\"");
     private const string JsonKey = "$altevio";
 
     private static bool BadJsonByte(byte b) => b < 32 || b > 126 || b is 34 or 92;
