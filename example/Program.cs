@@ -5,7 +5,7 @@ using A = Altevio.Altevio;
 // .altevio sidecar; then verifies it offline, online, timestamps it and verifies it again.
 // Usage: Example FILE [KEY.pem]. Without a key file it uses the test key that the DNS stand-in
 // publishes; the TSA's URL and test root come from ALTEVIO_TSA_URL and ALTEVIO_TSA_ROOT.
-const string Domain = "signed.example", Selector = "test";
+const string Domain = "signed.example", Selector = "key";
 
 if (args.Length is < 1 or > 2) {
     Console.Error.WriteLine("usage: Example FILE [KEY.pem]");
