@@ -2,7 +2,7 @@
 # Start of the project's stand-ins. Outside: builds everything (restores need the registry, so this
 # comes first) and finds OpenSSL 3.5 for .NET's ML-DSA. Then, inside a private network and mount
 # namespace (only loopback; a test hosts file over /etc/hosts): starts the DNS stand-in
-# (stubs/dns/up.sh) and, when present, the TSA stand-in (stubs/tsa/up.sh), exports what callers
+# (stubs/dns/up.sh) and the TSA stand-in (stubs/tsa/up.sh), exports what callers
 # need, runs the given command, stops what it started and exits with the command's status.
 # Usage: stubs/start.sh COMMAND [ARGS...]
 set -euo pipefail
@@ -33,10 +33,8 @@ trap 'exit 130' INT TERM
 printf '127.0.0.1 localhost\n127.0.0.1 cloudflare-dns.com dns.google dns.quad9.net plain.example\n' > "$state/hosts"
 mount --bind "$state/hosts" /etc/hosts
 env -u LD_LIBRARY_PATH "$root/stubs/dns/up.sh" "$state"
-if [ -e "$root/stubs/tsa/up.sh" ]; then
-  "$root/stubs/tsa/up.sh" "$state"
-  export ALTEVIO_TSA_URL=http://127.0.0.1:8318/ ALTEVIO_TSA_ROOT="$state/tsa/root.pem"
-fi
+"$root/stubs/tsa/up.sh" "$state"
+export ALTEVIO_TSA_URL=http://127.0.0.1:8318/ ALTEVIO_TSA_ROOT="$state/tsa/root.pem"
 mkdir "$state/certs"
 export SSL_CERT_FILE="$state/dns/ca.pem" SSL_CERT_DIR="$state/certs"
 unset http_proxy https_proxy all_proxy no_proxy HTTP_PROXY HTTPS_PROXY ALL_PROXY NO_PROXY
