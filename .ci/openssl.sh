@@ -3,7 +3,7 @@
 # which on Linux needs OpenSSL 3.5 or later. Skips the build when the prefix already holds it.
 # Prints the prefix's lib folder; callers put it on LD_LIBRARY_PATH.
 set -euo pipefail
-prefix=${ALTEVIO_OPENSSL:-$HOME/.cache/altevio/openssl-3.5}
+prefix=${ALTEVIO_OPENSSL:-${HOME:-/root}/.cache/altevio/openssl-3.5}
 version=${ALTEVIO_OPENSSL_VERSION:-3.5.7-1~deb13u2}
 if [ -e "$prefix/lib/libssl.so.3" ] && [ -e "$prefix/lib/libcrypto.so.3" ]; then
   echo "$prefix/lib"; exit 0
