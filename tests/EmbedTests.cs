@@ -9,8 +9,8 @@ public class EmbedTests
     private static readonly PrivateKey Key = A.GenerateKey();
 
     // The smallest input each binding accepts: real 1x1 PNG, GIF and WebP images, and bare
-    // container structures for the rest.
-    private static byte[] Sample(string name)
+    // container structures for the rest. The other tests take their PNG and PDF from here too.
+    internal static byte[] Sample(string name)
     {
         byte[] Hex(string h) => Convert.FromHexString(h);
         byte[] Text(string s) => Encoding.ASCII.GetBytes(s);

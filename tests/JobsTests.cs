@@ -8,37 +8,9 @@ public class JobsTests
 {
     static readonly PrivateKey Key = A.GenerateKey();
 
-    static byte[] Chunk(string type, byte[] data)
-    {
-        var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-        uint c = uint.MaxValue;
-        foreach (var b in body)
-        {
-            c ^= b;
-            for (var k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-        }
-        byte[] Be(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
-        return [.. Be((uint)data.Length), .. body, .. Be(~c)];
-    }
+    static byte[] Png() => EmbedTests.Sample("a.png");
 
-    static byte[] Png() =>
-        [137, 80, 78, 71, 13, 10, 26, 10, .. Chunk("IHDR", [0, 0, 0, 1, 0, 0, 0, 1, 8, 0, 0, 0, 0]), .. Chunk("IEND", [])];
-
-    static byte[] Pdf()
-    {
-        var sb = new StringBuilder("%PDF-1.4\n");
-        string[] objs = ["<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [] /Count 0 >>"];
-        var offsets = new List<int>();
-        for (var i = 0; i < objs.Length; i++)
-        {
-            offsets.Add(sb.Length);
-            sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n");
-        }
-        var xref = sb.Length;
-        sb.Append($"xref\n0 3\n0000000000 65535 f \n{offsets[0]:D10} 00000 n \n{offsets[1]:D10} 00000 n \n");
-        sb.Append($"trailer\n<< /Size 3 /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(sb.ToString());
-    }
+    static byte[] Pdf() => EmbedTests.Sample("b.pdf");
 
     [Theory]
     [InlineData("mldsa87", 2592)]

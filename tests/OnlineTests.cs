@@ -8,7 +8,9 @@ public class OnlineTests
 {
     static readonly byte[] Content = "online test content"u8.ToArray();
 
-    static PrivateKey TestKey()
+    static readonly PrivateKey TestKey = LoadTestKey();
+
+    static PrivateKey LoadTestKey()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "Altevio.slnx"))) dir = dir.Parent!;
@@ -18,7 +20,7 @@ public class OnlineTests
     [Fact]
     public void VerifyOnlineAuthenticatesTheKeyThroughDnssec()
     {
-        var report = A.Verify(Content, A.SignDetached(Content, "signed.example", "key", TestKey()));
+        var report = A.Verify(Content, A.SignDetached(Content, "signed.example", "key", TestKey));
         Assert.Equal(A.VerifiedDnssec, Assert.Single(report.Records).Status);
         Assert.Contains(A.VerifiedDnssec, A.Statuses);
         Assert.True(A.IsVerified(report));
@@ -33,7 +35,7 @@ public class OnlineTests
         Assert.Contains(resolver, A.Resolvers.Keys);
         var answer = A.LookupKey("signed.example", "key", resolver);
         Assert.Equal("secure", answer.State);
-        Assert.Equal(A.DnsTxtRecord(A.PublicKey(TestKey())), Assert.Single(answer.Txt));
+        Assert.Equal(A.DnsTxtRecord(A.PublicKey(TestKey)), Assert.Single(answer.Txt));
     }
 
     [Fact]
@@ -48,7 +50,7 @@ public class OnlineTests
     {
         var answer = A.LookupKey("plain.example", "key");
         Assert.Equal("insecure", answer.State);
-        Assert.Equal(A.DnsTxtRecord(A.PublicKey(TestKey())), Assert.Single(answer.Txt));
+        Assert.Equal(A.DnsTxtRecord(A.PublicKey(TestKey)), Assert.Single(answer.Txt));
     }
 
     [Theory]
@@ -67,7 +69,7 @@ public class OnlineTests
     [InlineData("signed.example", "key", false, "mldsa65", A.UnableToVerify, "Algorithm mldsa87 is refused by local policy")]
     public void VerifyOnlineBranches(string domain, string selector, bool otherKey, string? allowed, string status, string reason)
     {
-        var key = otherKey ? A.GenerateKey() : TestKey();
+        var key = otherKey ? A.GenerateKey() : TestKey;
         var report = A.Verify(Content, A.SignDetached(Content, domain, selector, key),
             algorithms: allowed == null ? null : [allowed]);
         var result = Assert.Single(report.Records);
@@ -79,7 +81,7 @@ public class OnlineTests
     [Fact]
     public void VerifyWithAnUnknownResolverThrows()
     {
-        var sidecar = A.SignDetached(Content, "signed.example", "key", TestKey());
+        var sidecar = A.SignDetached(Content, "signed.example", "key", TestKey);
         var e = Assert.Throws<AltevioException>(() => A.Verify(Content, sidecar, resolver: "nope"));
         Assert.StartsWith("Unknown resolver 'nope'", e.Message);
     }

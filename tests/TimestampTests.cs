@@ -12,8 +12,7 @@ public class TimestampTests
         Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set; run under stubs/start.sh");
     static readonly string Url = Setting("ALTEVIO_TSA_URL");
     static readonly string RootPem = File.ReadAllText(Setting("ALTEVIO_TSA_ROOT"));
-    static readonly byte[] Png = Convert.FromBase64String(
-        "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg==");
+    static readonly byte[] Png = EmbedTests.Sample("a.png");
 
     static byte[] Stamp(byte[] target, bool renew)
     {
