@@ -787,6 +787,9 @@ internal static class Core
         public Report Run(byte[] digest, byte[]? payload, string binding)
         {
             var results = new List<Result>();
+            // The counts are per run, like the lookups cache below.
+            _keyLookups = 0;
+            _httpsLookups = 0;
 
             // Only null means unsigned. An empty array goes to SplitSidecar and is Invalid.
             if (payload is null)

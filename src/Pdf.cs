@@ -511,6 +511,9 @@ internal static class Pdf
                         return (new PdfRef(BigInteger.Parse(text), r.Num), r.Next);
                     return (BigInteger.Parse(text), ne);
                 }
+                // A signed integer such as "+5" or "-3" is still an integer.
+                if (!text.Contains('.'))
+                    return (BigInteger.Parse(text, System.Globalization.CultureInfo.InvariantCulture), ne);
                 return (PyFloat(text), ne);
             }
             if (AtKeyword(pos, "true"))
@@ -599,11 +602,11 @@ internal static class Pdf
                 pos = (int)slen;
                 streamData = (e, pos);
                 while (pos < _anchor && IsWs(d[pos])) pos++;
-                if (!B.At(d, pos, "endstream"))
+                if (pos + 9 > _anchor || !B.At(d, pos, "endstream"))
                     throw new ProfileError("PDF stream /Length does not end at endstream");
                 pos = _p.Skip(pos + 9);
             }
-            if (!B.At(d, pos, "endobj"))
+            if (pos + 6 > _anchor || !B.At(d, pos, "endobj"))
                 throw new ProfileError("PDF object does not end with endobj");
             var end = pos + 6;
             _objects[(int)offBig] = new Obj(header.Num, header.Gen, end, val, streamData);
