@@ -391,7 +391,7 @@ internal static class Pdf
             return pos;
         }
 
-        private bool At(int pos, string s) => pos + s.Length <= _end && B.At(_d, pos, s);
+        public bool At(int pos, string s) => pos + s.Length <= _end && B.At(_d, pos, s);
 
         /// <summary>Keyword at pos followed by whitespace, a delimiter, or the end of the data.</summary>
         private bool AtKeyword(int pos, string kw) =>
@@ -602,11 +602,11 @@ internal static class Pdf
                 pos = (int)slen;
                 streamData = (e, pos);
                 while (pos < _anchor && IsWs(d[pos])) pos++;
-                if (pos + 9 > _anchor || !B.At(d, pos, "endstream"))
+                if (!_p.At(pos, "endstream"))
                     throw new ProfileError("PDF stream /Length does not end at endstream");
                 pos = _p.Skip(pos + 9);
             }
-            if (pos + 6 > _anchor || !B.At(d, pos, "endobj"))
+            if (!_p.At(pos, "endobj"))
                 throw new ProfileError("PDF object does not end with endobj");
             var end = pos + 6;
             _objects[(int)offBig] = new Obj(header.Num, header.Gen, end, val, streamData);
