@@ -46,13 +46,13 @@ internal static partial class Doh {
 
     private static DnsMessage ReadResponse(byte[] query, DnsWireName qname, int qtype, byte[] wire) {
         var r = DnsMessage.Parse(wire);
-        // Bit 0x8000 is QR, so this must be a response. The ID must echo the query's first two
-        // bytes. The opcode bits 11–14 must be zero; the 15 here is used only as a four-bit mask.
-        bool ok = (r.Flags & 0x8000) != 0 && r.Id == B.Be16(query, 0) && ((r.Flags >> 11) & EdeOption) == 0;
-        bool q1 = r.Question.Count == 1 && r.Question[0].Name.Equals(qname) && r.Question[0].Type == qtype && r.Question[0].Class == 1;
-        // Requires RA (0x0080). Rejects TC (0x0200) and CD (0x0010), so a truncated answer or one
+        // QR must be set, so this must be a response. The ID must echo the query's first two
+        // bytes. The opcode bits 11–14 must be zero.
+        bool ok = (r.Flags & DnsMessage.QR) != 0 && r.Id == B.Be16(query, 0) && ((r.Flags >> 11) & 0xF) == 0;
+        bool questionMatches = r.Question.Count == 1 && r.Question[0].Name.Equals(qname) && r.Question[0].Type == qtype && r.Question[0].Class == 1;
+        // Requires RA. Rejects TC and CD, so a truncated answer or one
         // with checking disabled is never accepted.
-        if (!ok || !q1 || (r.Flags & 0x0080) == 0 || (r.Flags & 0x0210) != 0 || r.Rcode != 0)
+        if (!ok || !questionMatches || (r.Flags & DnsMessage.RA) == 0 || (r.Flags & (DnsMessage.TC | DnsMessage.CD)) != 0 || r.Rcode != 0)
             throw new AltevioDiscoveryException("Unusable DNS response (" + DnsMessage.RcodeText(r.Rcode) + ")");
         // Any extended-error option fails the lookup unless it carries at least two bytes with
         // info code EdeSynthesized.
@@ -63,7 +63,7 @@ internal static partial class Doh {
 
     private static Answer ReadTxt(DnsWireName name, DnsMessage response) {
         // The AD bit. The whole answer and every alias it follows are judged by this one flag.
-        bool trust = (response.Flags & 0x20) != 0;
+        bool trust = (response.Flags & DnsMessage.AD) != 0;
         var sets = DnsMessage.Rrsets(response.Answer);
         var seen = new HashSet<DnsWireName>();
         // Follows at most 8 aliases. The ninth pass only detects a loop or returns the final
@@ -72,8 +72,8 @@ internal static partial class Doh {
             if (!seen.Add(name)) throw new AltevioDiscoveryException("DNS alias loop");
             var current = name;
             var rrs = sets.Where(s => s[0].Name.Equals(current) && s[0].Class == 1).ToList();
-            var cnames = rrs.Where(s => s[0].Type == 5).SelectMany(s => s).Select(r => r.Target).ToList();
-            var txts = rrs.Where(s => s[0].Type == 16).SelectMany(s => s).Select(r => TxtValue(r.Rdata)).ToList();
+            var cnames = rrs.Where(s => s[0].Type == DnsMessage.CNAME).SelectMany(s => s).Select(r => r.Target).ToList();
+            var txts = rrs.Where(s => s[0].Type == DnsMessage.TXT).SelectMany(s => s).Select(r => TxtValue(r.Rdata)).ToList();
             // If no alias exists at this name, its TXT set is the answer, even when it is empty.
             if (cnames.Count == 0) return new Answer(txts, trust ? "secure" : "indeterminate");
             // Following an alias is allowed only when the resolver authenticated the response.
@@ -98,7 +98,7 @@ internal static partial class Doh {
     }
 
     private static DnsWireName? Soa(IEnumerable<DnsRecord> section) {
-        var soa = DnsMessage.Rrsets(section).Where(s => s[0].Type == 6 && s[0].Class == 1).ToList();
+        var soa = DnsMessage.Rrsets(section).Where(s => s[0].Type == DnsMessage.SOA && s[0].Class == 1).ToList();
         // More than one SOA RRset counts as no SOA.
         return soa.Count == 1 ? soa[0][0].Name : null;
     }
@@ -131,18 +131,18 @@ internal static partial class Doh {
                                              DnsMessage keyResponse, long? now = null) {
         // Requires an authenticated DNSKEY response, a zone other than the root, and a parent that
         // is the zone's direct parent.
-        if ((keyResponse.Flags & 0x20) == 0 || zone.Labels.Length == 0 || !zone.Parent().Equals(parent)) return false;
+        if ((keyResponse.Flags & DnsMessage.AD) == 0 || zone.Labels.Length == 0 || !zone.Parent().Equals(parent)) return false;
         var parentKeys = DnsMessage.Rrsets(keyResponse.Answer)
-            .Where(s => s[0].Name.Equals(parent) && s[0].Class == 1 && s[0].Type == 48).ToList();
+            .Where(s => s[0].Name.Equals(parent) && s[0].Class == 1 && s[0].Type == DnsMessage.DNSKEY).ToList();
         // Requires exactly one DNSKEY RRset at the parent apex.
         if (parentKeys.Count != 1) return false;
 
         var sets = DnsMessage.Rrsets(response.Authority);
-        long now2 = now ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        long nowSeconds = now ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         foreach (var nsec in sets) {
             var rr = nsec[0];
-            if (rr.Type != 50 || rr.Class != 1
+            if (rr.Type != DnsMessage.NSEC3 || rr.Class != 1
                 || rr.Name.Labels.Length == 0 || !rr.Name.Parent().Equals(parent) || nsec.Count != 1) continue;
             string owner = B.Latin1.GetString(rr.Name.Labels[0]).ToUpperInvariant();
             // A 20-byte SHA-1 hash is 160 bits, which is 32 base32hex characters.
@@ -161,26 +161,25 @@ internal static partial class Doh {
 
             // One initial hash plus `iterations` extra rounds, each over the previous digest and
             // then the salt. Zero iterations still means one hash.
-            byte[] oh = System.Security.Cryptography.SHA1.HashData(B.Cat(new[] { zone.CanonicalWire(), saltBytes }));
+            byte[] zoneHash = System.Security.Cryptography.SHA1.HashData(B.Cat(new[] { zone.CanonicalWire(), saltBytes }));
             for (int round = 0; round < iterations; round++)
-                oh = System.Security.Cryptography.SHA1.HashData(B.Cat(new[] { oh, saltBytes }));
-            string ownH = owner;
+                zoneHash = System.Security.Cryptography.SHA1.HashData(B.Cat(new[] { zoneHash, saltBytes }));
             string nextH = Base32Hex(nextHash);
             // Ordinal string order matches hash byte order because the alphabet is ascending
             // ASCII. The second branch handles the last record, which wraps around past the end.
             // Strict comparisons keep an exact match from counting as covered.
-            bool covered = string.CompareOrdinal(ownH, nextH) < 0
-                ? string.CompareOrdinal(ownH, Base32Hex(oh)) < 0 && string.CompareOrdinal(Base32Hex(oh), nextH) < 0
-                : (string.CompareOrdinal(Base32Hex(oh), ownH) > 0 || string.CompareOrdinal(Base32Hex(oh), nextH) < 0);
+            bool covered = string.CompareOrdinal(owner, nextH) < 0
+                ? string.CompareOrdinal(owner, Base32Hex(zoneHash)) < 0 && string.CompareOrdinal(Base32Hex(zoneHash), nextH) < 0
+                : (string.CompareOrdinal(Base32Hex(zoneHash), owner) > 0 || string.CompareOrdinal(Base32Hex(zoneHash), nextH) < 0);
             if (!covered) continue;
 
             foreach (var sigs in sets) {
-                if (!sigs[0].Name.Equals(rr.Name) || sigs[0].Class != rr.Class || sigs[0].Type != 46
+                if (!sigs[0].Name.Equals(rr.Name) || sigs[0].Class != rr.Class || sigs[0].Type != DnsMessage.RRSIG
                     || sigs[0].Covers != rr.Type) continue;
                 // The RRSIG labels field must equal the owner's label count, so a
                 // wildcard-expanded signature never matches.
                 if (sigs.Any(sig => sig.Signer.Equals(parent) && sig.Rdata[3] == rr.Name.Labels.Length
-                                    && ValidateRrsig(rr, sig, parentKeys[0], now2)))
+                                    && ValidateRrsig(rr, sig, parentKeys[0], nowSeconds)))
                     return true;
             }
         }
@@ -203,7 +202,7 @@ internal static partial class Doh {
         // The signer name in the RDATA must have the same length as its canonical form. The
         // canonical bytes are what get signed.
         if (p + 1 - 18 != signerLen) return false;
-        var sig64 = d[(18 + signerLen)..];
+        var signature = d[(18 + signerLen)..];
 
         var data = new MemoryStream();
         // The first 18 bytes run from the type covered through the key tag.
@@ -226,7 +225,7 @@ internal static partial class Doh {
             if (kd.Length < 4 || kd[3] != alg || kd[2] != 3 || ((B.Be16(kd, 0) & 0x0180) != 0x0100) || KeyTag(kd) != tag)
                 continue;
             try {
-                if (CheckSignature(alg, kd[4..], sig64, dataToVerify)) return true;
+                if (CheckSignature(alg, kd[4..], signature, dataToVerify)) return true;
             } catch (System.Security.Cryptography.CryptographicException) {
                 // Not a definitive signature failure: another validly tagged key can verify it.
             }
@@ -287,10 +286,10 @@ internal static partial class Doh {
 
     /// <summary>Did the PARENT zone answer DS{name} with zero records and show signed denial (RFC 4035 §5.4)?</summary>
     internal static bool UnsignedDelegation(DnsWireName name, Func<DnsWireName, int, DnsMessage> query) {
-        var direct = query(name, 6);
+        var direct = query(name, DnsMessage.SOA);
         // If the name's own SOA answer is authenticated, or it holds anything but SOA and RRSIG,
         // the name is not in an unsigned zone.
-        if ((direct.Flags & 0x20) != 0 || direct.Answer.Any(rr => rr.Type != 6 && rr.Type != 46)) return false;
+        if ((direct.Flags & DnsMessage.AD) != 0 || direct.Answer.Any(rr => rr.Type != DnsMessage.SOA && rr.Type != DnsMessage.RRSIG)) return false;
         var soaName = Soa(direct.Answer) ?? Soa(direct.Authority);
         // The SOA owner is taken as the apex of the zone that holds the name.
         if (soaName == null || !name.IsSubdomainOf(soaName)) return false;
@@ -298,25 +297,25 @@ internal static partial class Doh {
         var current = soaName;
         // Climbs at most eight zone cuts and stops at the root.
         for (int i = 0; i <= 7 && !current.Equals(DnsWireName.Root); i++) {
-            var r = query(current, 43);
+            var r = query(current, DnsMessage.DS);
             // Any DS record means the delegation is signed.
             if (r.Answer.Count > 0) return false;
-            var other = Soa(r.Authority);
+            var parent = Soa(r.Authority);
             // The SOA in the DS response names the parent zone, which must lie strictly above the
             // current zone.
-            if (other == null || other.Equals(current) || !current.IsSubdomainOf(other)) return false;
-            if ((r.Flags & 0x20) != 0 || r.Authority.Any(rr => rr.Type == 50)) {
+            if (parent == null || parent.Equals(current) || !current.IsSubdomainOf(parent)) return false;
+            if ((r.Flags & DnsMessage.AD) != 0 || r.Authority.Any(rr => rr.Type == DnsMessage.NSEC3)) {
                 // Confirms that the current name is a zone apex and that the zone itself is not
                 // validated.
-                var soa = query(current, 6);
-                if ((soa.Flags & 0x20) != 0 || !current.Equals(Soa(soa.Answer))) return false;
+                var soa = query(current, DnsMessage.SOA);
+                if ((soa.Flags & DnsMessage.AD) != 0 || !current.Equals(Soa(soa.Answer))) return false;
                 // An authenticated NODATA for DS proves the delegation is unsigned. Without AD,
                 // only a verified opt-out NSEC3 is accepted.
-                return (r.Flags & 0x20) != 0 || AuthenticatedOptOut(r, current, other, query(other, 48));
+                return (r.Flags & DnsMessage.AD) != 0 || AuthenticatedOptOut(r, current, parent, query(parent, DnsMessage.DNSKEY));
             }
             // With neither AD nor NSEC3, the parent is treated as unsigned too, so the check moves
             // up to it.
-            current = other;
+            current = parent;
         }
         return false;
     }
@@ -376,7 +375,7 @@ internal static partial class Doh {
 
         try {
             var qname = DnsWireName.FromText(name);
-            var answer = ReadTxt(qname, Query(qname, 16));
+            var answer = ReadTxt(qname, Query(qname, DnsMessage.TXT));
             // A non-secure answer becomes "insecure" only when it holds a key candidate and an
             // unsigned delegation is proven. Otherwise its state is returned unchanged.
             if (answer.State != "secure" && answer.Txt.Any(Core.IsKeyCandidate) && UnsignedDelegation(qname, Query))
