@@ -71,7 +71,7 @@ internal static class TextFormats
         int n = text.Length;
         var pos = 0;
         string? firstLower = null;
-        string? lastCloseLower = null;
+        string? lastToken = null;
         while (pos < n)
         {
             char ch = text[pos];
@@ -99,7 +99,7 @@ internal static class TextFormats
 
                 if (text[pos..lt].Trim(HtmlWs.ToCharArray()).Length > 0)
                 {
-                    lastCloseLower = "text";
+                    lastToken = "text";
                 }
 
                 pos = lt;
@@ -148,7 +148,7 @@ internal static class TextFormats
                 // "??=" keeps an earlier root marker, so a doctype after <html> does not replace
                 // it.
                 firstLower ??= "doctype";
-                lastCloseLower = "doctype";
+                lastToken = "doctype";
                 pos = gt + 1;
                 continue;
             }
@@ -174,7 +174,7 @@ internal static class TextFormats
                     throw new TextFormatError("HTML must begin with <!DOCTYPE html> or <html>");
                 }
 
-                lastCloseLower = "/" + name;
+                lastToken = "/" + name;
                 pos = gt + 1;
                 continue;
             }
@@ -188,13 +188,13 @@ internal static class TextFormats
                     throw new TextFormatError("HTML must begin with <!DOCTYPE html> or <html>");
                 }
 
-                lastCloseLower = "text";
+                lastToken = "text";
                 pos += 1;
                 continue;
             }
 
-            string name2 = m.Value.ToLowerInvariant();
-            int k = pos + 1 + name2.Length;
+            string tagName = m.Value.ToLowerInvariant();
+            int k = pos + 1 + tagName.Length;
             char? quote = null;
             // Quotes are tracked only inside the tag, so a ">" within a quoted attribute value
             // does not end it.
@@ -229,7 +229,7 @@ internal static class TextFormats
             // tag is accepted.
             if (firstLower is null)
             {
-                if (name2 != "html")
+                if (tagName != "html")
                 {
                     throw new TextFormatError("HTML must begin with <!DOCTYPE html> or <html>");
                 }
@@ -239,31 +239,31 @@ internal static class TextFormats
             // A "/" just before ">" marks the tag self-closing, and a self-closed raw tag opens no
             // raw-text section. k is at least pos + 2 here, so k - 1 lies inside the tag.
             bool selfClosing = text[k - 1] == '/';
-            lastCloseLower = name2;
+            lastToken = tagName;
             pos = k + 1;
-            if (HtmlRawTags.Contains(name2) && !selfClosing)
+            if (HtmlRawTags.Contains(tagName) && !selfClosing)
             {
                 var closeRe = new Regex(
-                    "</" + name2 + "(?=[\\s/>])",
+                    "</" + tagName + "(?=[\\s/>])",
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 // Raw-text content is skipped up to "</name" followed by whitespace, "/" or ">",
                 // matched case-insensitively. A "<" or tag inside script, style, textarea or title
-                // is therefore not parsed. name2 is one of those four names, so it adds no regex
+                // is therefore not parsed. tagName is one of those four names, so it adds no regex
                 // metacharacters.
                 Match rm = closeRe.Match(text, pos);
                 if (!rm.Success)
                 {
-                    throw new TextFormatError($"Unclosed <{name2}> element in HTML");
+                    throw new TextFormatError($"Unclosed <{tagName}> element in HTML");
                 }
 
-                int gtx = text.IndexOf('>', rm.Index + rm.Length);
-                if (gtx < 0)
+                int gt = text.IndexOf('>', rm.Index + rm.Length);
+                if (gt < 0)
                 {
-                    throw new TextFormatError($"Unclosed </{name2}> tag in HTML");
+                    throw new TextFormatError($"Unclosed </{tagName}> tag in HTML");
                 }
 
-                lastCloseLower = "/" + name2;
-                pos = gtx + 1;
+                lastToken = "/" + tagName;
+                pos = gt + 1;
             }
         }
 
@@ -272,9 +272,9 @@ internal static class TextFormats
             throw new TextFormatError("HTML must begin with <!DOCTYPE html> or <html>");
         }
 
-        // lastCloseLower holds the last significant token. Whitespace and comments leave it
+        // lastToken holds the last significant token. Whitespace and comments leave it
         // unchanged and may follow </html>, but text or any tag afterwards fails this check.
-        if (lastCloseLower != "/html")
+        if (lastToken != "/html")
         {
             throw new TextFormatError("HTML must end with </html>");
         }
