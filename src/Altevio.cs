@@ -876,16 +876,16 @@ public static class Altevio {
         // range check below.
         if (!m.Success || !BigInteger.TryParse(
                 m.Groups[1].Value + m.Groups[2].Value.Replace("_", "", StringComparison.Ordinal),
-                NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var spec1)
+                NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var number)
         )
             throw new AltevioException("--record must be a positive integer or 'last'");
         // Zero, negative values and values above count are rejected. For example, "+2" with three
         // lines selects index 1, while "-1" and "4" both fail.
-        if (spec1 < 1 || spec1 > count)
+        if (number < 1 || number > count)
             throw new AltevioException("--record must identify a line in the supplied signature (starting at 1)");
-        // The cast cannot overflow because spec1 has already been checked to be at most count,
+        // The cast cannot overflow because number has already been checked to be at most count,
         // which is an int.
-        return (int)spec1 - 1;
+        return (int)number - 1;
     }
 
     private sealed record TimestampTargetInfo(
@@ -907,12 +907,12 @@ public static class Altevio {
         if (!(filename ?? "").ToLowerInvariant().EndsWith(".altevio", StringComparison.Ordinal) &&
             detected != null
         ) {
-            var payload = Embed.Extract(target, filename);
-            if (payload?.Payload == null)
+            var extracted = Embed.Extract(target, filename);
+            if (extracted?.Payload == null)
                 throw new AltevioFormatException("No embedded ALTEVIO signature found");
-            lines = Core.SplitSidecar(payload.Payload);
-            context = payload.Binding;
-            embedded = payload;
+            lines = Core.SplitSidecar(extracted.Payload);
+            context = extracted.Binding;
+            embedded = extracted;
             binding = detected;
         } else {
             lines = Core.SplitSidecar(target);
@@ -930,7 +930,7 @@ public static class Altevio {
             throw new AltevioException("Selected record has an invalid signature");
         // A record holds at most four timestamps, so a record that already has four cannot take
         // another, not even a renewal.
-        if (parsed.TimestampTokens.Count >= 4)
+        if (parsed.TimestampTokens.Count >= Core.MaxTokens)
             throw new AltevioException("Selected record already has four timestamps");
         return new TimestampTargetInfo(lines, index, parsed, embedded, binding);
     }
@@ -1057,7 +1057,7 @@ public static class Altevio {
         lines[info.Index] = B.Cat(lines[info.Index], B.A("; tst=" + Core.B64(token)));
         // One record line may not exceed 131072 octets, so adding a token to a line near the limit
         // fails here instead of producing an oversized line.
-        if (lines[info.Index].Length > 131072)
+        if (lines[info.Index].Length > Core.MaxLine)
             throw new AltevioFormatException("Timestamp would exceed the 131072-octet record line limit");
         // The extended line is parsed again only so that a line that no longer parses throws. The
         // parsed result is unused.
