@@ -303,7 +303,7 @@ internal static class Core
         // Tokens can only follow b=. A "; tst=" cut anywhere earlier leaves a signed part that
         // RecordRe rejects.
         var parts = line.Split("; tst=");
-        var unsigned = parts[0];
+        var signedPart = parts[0];
         var tokens = parts[1..];
 
         // Token count and token syntax are checked before the signed part is matched.
@@ -317,12 +317,12 @@ internal static class Core
             throw new AltevioFormatException("Malformed tst field");
         }
 
-        if (unsigned.Length > MaxSigned)
+        if (signedPart.Length > MaxSigned)
         {
             throw new AltevioFormatException("Signed part exceeds 65536 octets");
         }
 
-        var match = RecordRe.Match(unsigned);
+        var match = RecordRe.Match(signedPart);
 
         if (!match.Success)
         {
@@ -352,7 +352,7 @@ internal static class Core
 
         // Cutting off the b= value leaves text ending in "b=", the same string SignLine signs.
         var record = new Record(algorithm, domain, selector, publicKey, time, digest, signature,
-            source, tokens, unsigned[..^sigB64.Length]);
+            source, tokens, signedPart[..^sigB64.Length]);
 
         // When the signature family is recognized, its fixed sizes are part of the grammar
         // (the fixed lengths of p and b). The unknown-algorithm case stays detection-only.
@@ -766,7 +766,6 @@ internal static class Core
 
     // Each case names the status it guards; the order is strict and deliberately left
     // in source order so it can be audited item by item.
-#pragma warning disable SA1129
     internal sealed class Verifier
     {
         public required Func<string, Answer> Resolve { get; init; }
@@ -1006,5 +1005,4 @@ internal static class Core
                 : (UnableToVerify, "Publisher HTTPS line differs from the DNS key record");
         }
     }
-#pragma warning restore SA1129
 }

@@ -150,19 +150,19 @@ internal static class Keys
         container.ThrowIfNotEmpty();
         AsnReader kdfSeq = paramsRoot.ReadSequence();
         if (kdfSeq.ReadObjectIdentifier() != Pbkdf2Oid) throw new FormatException("Unsupported key derivation (expected PBKDF2)");
-        var kdfSeq2 = kdfSeq.ReadSequence();
+        var kdfParams = kdfSeq.ReadSequence();
         kdfSeq.ThrowIfNotEmpty();
-        byte[] salt = kdfSeq2.ReadOctetString();
-        System.Numerics.BigInteger iterations = kdfSeq2.ReadInteger();
+        byte[] salt = kdfParams.ReadOctetString();
+        System.Numerics.BigInteger iterations = kdfParams.ReadInteger();
         // Caps the derivation work a file can demand.
         if (iterations < 1 || iterations > 10_000_000) throw new FormatException("Unsupported PBKDF2 iteration count");
         int? keyLength = null;
-        if (kdfSeq2.HasData && kdfSeq2.PeekTag().HasSameClassAndValue(Asn1Tag.Integer))
-            keyLength = (int)kdfSeq2.ReadInteger();
+        if (kdfParams.HasData && kdfParams.PeekTag().HasSameClassAndValue(Asn1Tag.Integer))
+            keyLength = (int)kdfParams.ReadInteger();
         // When the prf field is absent, PBKDF2 defaults to HMAC-SHA1.
         var hash = HashAlgorithmName.SHA1;
-        if (kdfSeq2.HasData) {
-            AsnReader prf = kdfSeq2.ReadSequence();
+        if (kdfParams.HasData) {
+            AsnReader prf = kdfParams.ReadSequence();
             hash = prf.ReadObjectIdentifier() switch {
                 HmacSha1Oid => HashAlgorithmName.SHA1,
                 HmacSha256Oid => HashAlgorithmName.SHA256,
@@ -172,7 +172,7 @@ internal static class Keys
             if (prf.HasData) prf.ReadNull();
             prf.ThrowIfNotEmpty();
         }
-        kdfSeq2.ThrowIfNotEmpty();
+        kdfParams.ThrowIfNotEmpty();
         AsnReader cipher = paramsRoot.ReadSequence();
         paramsRoot.ThrowIfNotEmpty();
         int keyBytes;
@@ -237,7 +237,7 @@ internal static class Keys
                             enc.WriteOctetString(salt);
                             // Must equal the count used for derivation above, or decryption
                             // derives a different key.
-                            enc.WriteInteger(600000);
+                            enc.WriteInteger(Pbkdf2Iterations);
                             using (enc.PushSequence()) {
                                 enc.WriteObjectIdentifier(HmacSha256Oid);
                                 enc.WriteNull();
