@@ -443,7 +443,7 @@ internal static class Embed
     // top-level UUID extension atom that QuickTime and conforming MP4 readers
     // retain as unknown metadata; the movie atom table, chunk offsets and edit
     // lists never change, so every playback path is unchanged.  ISO BMFF atoms
-    // may also use the ISO/IEC 14496-14 +8 header form (32-bit size 1 followed by
+    // may also use the ISO/IEC 14496-12 largesize form (32-bit size 1 followed by
     // a 64-bit size), and a size of zero extends an atom to the end of the file.
 
     private static readonly byte[] MovUuid = Convert.FromHexString("7948f0df1b7654498c0efcd2c295a890");
@@ -462,7 +462,7 @@ internal static class Embed
             long size = B.Be32(d, p);
             string type = B.Latin1.GetString(d, p + 4, 4);
             int head = 8;
-            if (size == 1)  // ISO +8 header
+            if (size == 1)  // 64-bit largesize
             {
                 if (p + 16 > d.Length) throw UC($"Truncated {label} box");
                 size = (long)B.Be64(d, p + 8);
@@ -629,14 +629,14 @@ internal static class Embed
     {
         if (!B.At(d, 0, EbmlHeaderId)) throw UC("Not an EBML file");
         var (size, pos) = EbmlReadSize(d, 4);
-        if (size == null || size > 65536 || (long)pos + size > d.Length) throw UC("Malformed EBML header size");
+        if (size == null || size > 65536 || pos + size > d.Length) throw UC("Malformed EBML header size");
         long end = pos + (long)size.Value;
         byte[] doctype = null;
         while (pos < end)
         {
             var (id, valueStart) = EbmlReadId(d, pos);
             var (childSize, childPos) = EbmlReadSize(d, valueStart);
-            if (childSize == null || (long)childPos + childSize > end)
+            if (childSize == null || childPos + childSize > end)
                 throw UC("Malformed element in EBML header");
             int childEnd = childPos + (int)childSize.Value;
             if (B.Eq(id, EbmlDoctypeId))
@@ -707,24 +707,24 @@ internal static class Embed
                     int bodyEnd = (int)segEnd;
                     // An ALTEVIO Void among the direct children of a finite Segment
                     // is refused.
-                    int i2 = bodyStart;
-                    while (i2 < bodyEnd)
+                    int q = bodyStart;
+                    while (q < bodyEnd)
                     {
-                        byte[] cid; int valueStart2, bStart; BigInteger? cSize2;
-                        try { (cid, valueStart2) = EbmlReadId(d, i2); (cSize2, bStart) = EbmlReadSize(d, valueStart2); }
+                        byte[] cid; int cValue, cBody; BigInteger? cSize;
+                        try { (cid, cValue) = EbmlReadId(d, q); (cSize, cBody) = EbmlReadSize(d, cValue); }
                         catch (AltevioUnsupportedContainerException) { break; }
-                        if (cSize2 == null || bStart + cSize2 > bodyEnd) break;
-                        if (B.Eq(cid, EbmlVoidId) && B.Eq(B.S(d, bStart, bStart + WebmPrefix.Length), WebmPrefix))
+                        if (cSize == null || cBody + cSize > bodyEnd) break;
+                        if (B.Eq(cid, EbmlVoidId) && B.Eq(B.S(d, cBody, cBody + WebmPrefix.Length), WebmPrefix))
                             throw new AltevioEmbedException(
                                 "ALTEVIO element must be a top-level trailing Void after a finite WebM Segment");
-                        i2 = bStart + (int)cSize2.Value;
+                        q = cBody + (int)cSize.Value;
                     }
                     pos = bodyEnd;
                 }
             }
             else if (B.Eq(id, EbmlVoidId))
             {
-                if (size == null || (long)bodyStart + size > d.Length) throw UC("Malformed WebM Void element");
+                if (size == null || bodyStart + size > d.Length) throw UC("Malformed WebM Void element");
                 int end = bodyStart + (int)size.Value;
                 if (B.Eq(B.S(d, bodyStart, bodyStart + WebmPrefix.Length), WebmPrefix))
                     blocks.Add((headStart, end, B.S(d, bodyStart + WebmPrefix.Length, end)));
@@ -732,7 +732,7 @@ internal static class Embed
             }
             else if (B.Eq(id, EbmlHeaderId))
             {
-                if (size == null || (long)bodyStart + size > d.Length) throw UC("Malformed WebM EBML header");
+                if (size == null || bodyStart + size > d.Length) throw UC("Malformed WebM EBML header");
                 pos = bodyStart + (int)size.Value;
             }
             else
@@ -892,36 +892,36 @@ internal static class Embed
             scan = i - 1;
         }
         if (candidate < 0) throw UC("Malformed or trailing data around ZIP end-of-central-directory");
-        int disk = B.Le16(d, candidate + 4), dir = B.Le16(d, candidate + 6);
-        int thisDisk = B.Le16(d, candidate + 8), totalDisk = B.Le16(d, candidate + 10);
+        int disk = B.Le16(d, candidate + 4), cdDisk = B.Le16(d, candidate + 6);
+        int diskEntries = B.Le16(d, candidate + 8), totalEntries = B.Le16(d, candidate + 10);
         long size = B.Le32(d, candidate + 12), off = B.Le32(d, candidate + 16);
         if ((candidate >= 20 && B.Eq(d, candidate - 20, candidate - 16, ZipZip64Loc)) ||
-            disk == 0xFFFF || dir == 0xFFFF || thisDisk == 0xFFFF || totalDisk == 0xFFFF ||
+            disk == 0xFFFF || cdDisk == 0xFFFF || diskEntries == 0xFFFF || totalEntries == 0xFFFF ||
             size == 0xFFFFFFFF || off == 0xFFFFFFFF)
             throw UC("ZIP64 OOXML archives are not supported");
-        if (disk != 0 || dir != 0 || thisDisk != totalDisk || totalDisk == 0)
+        if (disk != 0 || cdDisk != 0 || diskEntries != totalEntries || totalEntries == 0)
             throw UC("Multi-disk or empty OOXML archives are not supported");
         if (off + size != candidate) throw UC("Malformed OOXML central directory bounds");
         int cd = (int)off;
 
         var entries = new List<(long Offset, int Flags, int Method, uint Crc, uint Csize, uint Usize, byte[] Name, string NameStr)>();
         var names = new HashSet<string>(StringComparer.Ordinal);
-        int p2 = cd;
-        for (int idx = 0; idx < totalDisk; idx++)
+        int pos = cd;
+        for (int idx = 0; idx < totalEntries; idx++)
         {
-            if (p2 + 46 > candidate || !B.Eq(d, p2, p2 + 4, ZipCdh)) throw UC("Malformed OOXML central directory header");
-            int flags = B.Le16(d, p2 + 8), method = B.Le16(d, p2 + 10);
-            uint crc = B.Le32(d, p2 + 16), csize = B.Le32(d, p2 + 20), usize = B.Le32(d, p2 + 24);
-            int nameLen = B.Le16(d, p2 + 28), extraLen = B.Le16(d, p2 + 30), commentLen = B.Le16(d, p2 + 32);
-            uint locOff = B.Le32(d, p2 + 42);
-            int next = p2 + 46 + nameLen + extraLen + commentLen;
+            if (pos + 46 > candidate || !B.Eq(d, pos, pos + 4, ZipCdh)) throw UC("Malformed OOXML central directory header");
+            int flags = B.Le16(d, pos + 8), method = B.Le16(d, pos + 10);
+            uint crc = B.Le32(d, pos + 16), csize = B.Le32(d, pos + 20), usize = B.Le32(d, pos + 24);
+            int nameLen = B.Le16(d, pos + 28), extraLen = B.Le16(d, pos + 30), commentLen = B.Le16(d, pos + 32);
+            uint locOff = B.Le32(d, pos + 42);
+            int next = pos + 46 + nameLen + extraLen + commentLen;
             if (next > candidate) throw UC("Truncated OOXML central directory entry");
             if ((flags & 0x0001) != 0 || (flags & 0x0040) != 0 || method == 99)
                 throw UC("Encrypted OOXML files are not supported");
-            byte[] extra = d[(p2 + 46 + nameLen)..(p2 + 46 + nameLen + extraLen)];
+            byte[] extra = d[(pos + 46 + nameLen)..(pos + 46 + nameLen + extraLen)];
             if (csize == 0xFFFFFFFF || usize == 0xFFFFFFFF || locOff == 0xFFFFFFFF || ZipExtraHasZip64(extra))
                 throw UC("ZIP64 OOXML entries are not supported");
-            byte[] cdName = d[(p2 + 46)..(p2 + 46 + nameLen)];
+            byte[] cdName = d[(pos + 46)..(pos + 46 + nameLen)];
             if (cdName.Length == 0 || Array.IndexOf(cdName, (byte)0) >= 0) throw UC("Invalid OOXML entry name");
             string name;
             try { name = B.StrictUtf8.GetString(cdName); }
@@ -934,15 +934,15 @@ internal static class Embed
                 throw UC("OOXML files with existing digital signatures are not supported");
             names.Add(name);
             entries.Add((locOff, flags, method, crc, csize, usize, cdName, name));
-            p2 = next;
+            pos = next;
         }
-        if (p2 != candidate) throw UC("Unexpected gap between OOXML central directory and EOCD");
+        if (pos != candidate) throw UC("Unexpected gap between OOXML central directory and EOCD");
         entries = entries.OrderBy(e => e.Offset).ToList();
 
         long expectedOffset = 0;
-        foreach (var (off0, flags, method, crc, csize, usize, nameBytes, _) in entries)
+        foreach (var (entryOffset, flags, method, crc, csize, usize, nameBytes, _) in entries)
         {
-            if (off0 != expectedOffset) throw UC("Unreferenced gap or overlap between OOXML entries");
+            if (entryOffset != expectedOffset) throw UC("Unreferenced gap or overlap between OOXML entries");
             int lo = (int)expectedOffset;
             if (lo + 30 > cd || !B.Eq(d, lo, lo + 4, ZipLfh)) throw UC("Malformed OOXML local file header");
             int lFlags = B.Le16(d, lo + 6), lMethod = B.Le16(d, lo + 8);
@@ -1168,7 +1168,7 @@ internal static class Embed
         else
         {
             at = layout.CloseBrace;
-            remainder = B.Cat(B.A(""), B.A("\"" + JsonKey + "\""), B.A(":"), array);
+            remainder = B.Cat(B.A("\"" + JsonKey + "\""), B.A(":"), array);
         }
         return B.Cat(content[..at], remainder, content[at..]);
     }
@@ -1183,12 +1183,10 @@ internal static class Embed
         try { text = B.StrictUtf8.GetString(d); }
         catch (DecoderFallbackException) { return false; }
         text = text.TrimStart('\uFEFF', ' ', '\t', '\r', '\n', '\f').TrimEnd(' ', '\t', '\r', '\n', '\f');
-        string low = PyLowerFull(text);
+        string low = PyLower(text);
         return (low.StartsWith("<!doctype html", StringComparison.Ordinal) ||
                 low.StartsWith("<html", StringComparison.Ordinal)) && low.EndsWith("</html>", StringComparison.Ordinal);
     }
-
-    private static string PyLowerFull(string s) => PyLower(s);
 
     private static byte[] StripJsonWs(byte[] d, bool left, bool right)
     {
@@ -1311,7 +1309,7 @@ internal static class Embed
         }
         if (payload == null) return new ExtractedRaw(binding.Name, d, null);
         if (payload.Length == 0) throw new AltevioEmbedException("Empty embedded ALTEVIO payload");
-        if (d.Length - content.Length > 1048576)
+        if (d.Length - content.Length > Core.MaxData)
             throw new AltevioEmbedException("ALTEVIO data exceeds 1048576 octets");
         byte[] rebuilt;
         try { rebuilt = binding.Insert(content, payload); }
@@ -1334,7 +1332,7 @@ internal static class Embed
         if (binding == null || binding.Name != found.Binding)
             throw new AltevioUnsupportedContainerException("Cannot rewrite the ALTEVIO block of this file");
         byte[] rebuilt = InsertFor(binding, found.Content, payload);
-        if (rebuilt.Length - found.Content.Length > 1048576)
+        if (rebuilt.Length - found.Content.Length > Core.MaxData)
             throw new AltevioUnsupportedContainerException("The ALTEVIO data would exceed 1048576 octets");
         var chk = Extract(rebuilt, filename);
         if (chk == null || !B.Eq(chk.Content, found.Content) || !B.Eq(chk.Payload, payload))
@@ -1355,7 +1353,7 @@ internal static class Embed
         byte[] line = Core.SignLine(SHA512.HashData(found.Content), key, domain, selector, timestamp,
             source, found.Binding, deterministic);
         byte[] payload = B.Cat(found.Payload ?? [], line, LF);
-        if (payload.Length > 1048576)
+        if (payload.Length > Core.MaxData)
             throw new AltevioUnsupportedContainerException("The ALTEVIO data would exceed 1048576 octets");
         return Rewrite(d, filename, found, payload);
     }
