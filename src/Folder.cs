@@ -102,7 +102,7 @@ internal static class Folder
         using (stream)
         {
             // Read at most one octet past the limit.
-            var limited = new byte[(int)Math.Min(stream.Length, 1048577)];
+            var limited = new byte[(int)Math.Min(stream.Length, Core.MaxData + 1)];
             var readCount = stream.ReadAtLeast(limited, limited.Length, false);
             return readCount == limited.Length ? limited : limited[..readCount];
         }
@@ -170,35 +170,35 @@ internal static class Folder
             // The embedded view: the same records carried inside the file
             // itself. Nothing is re-signed to move between the two surfaces.
             string? embedNote = null;
-            ExtractedRaw? embedded0;
-            try { embedded0 = Embed.Extract(content, target); }
-            catch (AltevioFormatException ex) { embedded0 = null; embedNote = ex.Message; }
+            ExtractedRaw? embedded;
+            try { embedded = Embed.Extract(content, target); }
+            catch (AltevioFormatException ex) { embedded = null; embedNote = ex.Message; }
             // The embedded surface signs only the extracted content, so this digest differs from
             // the whole-file one.
-            var fileDigest = embedded0 is null ? null : SHA512.HashData(embedded0.Content);
-            List<VerifiedLine> embeddedRecords = embedded0 is null ? new List<VerifiedLine>() : CurrentRecords(embedded0.Payload, fileDigest!, embedded0.Binding);
+            var fileDigest = embedded is null ? null : SHA512.HashData(embedded.Content);
+            List<VerifiedLine> embeddedRecords = embedded is null ? new List<VerifiedLine>() : CurrentRecords(embedded.Payload, fileDigest!, embedded.Binding);
 
             if (HasMine(embeddedRecords, domain, selector, pub)) continue; // the file already carries us
 
             // --embed moves our line out of the sidecar into a self-contained
             // file. An embedded file a second signer has relied on is left as
             // it is; the sidecar line is written instead.
-            if (embedFiles && embedded0 is not null)
+            if (embedFiles && embedded is not null)
             {
                 // Rewriting changes the file's bytes and hence the digest that other signers'
                 // sidecar records cover. Only records that verified count here.
                 if (sidecarRecords.Any(x => !IsMine(x.Record, domain, selector, pub)))
                 {
-                    embedded0 = null;
+                    embedded = null;
                     embedNote = target + ".altevio holds other signers' signatures, which embedding would invalidate by changing the file";
                 }
                 else
                 {
                     // Signed over the extracted content with the container's binding, not over the
                     // whole-file digest.
-                    var line0 = Core.SignLine(fileDigest!, key, domain, selector, now, null, embedded0.Binding, deterministic);
+                    var embeddedLine = Core.SignLine(fileDigest!, key, domain, selector, now, null, embedded.Binding, deterministic);
                     byte[]? rewritten = null;
-                    try { rewritten = Embed.Rewrite(content, target, embedded0, Lines(embeddedRecords, line0)); }
+                    try { rewritten = Embed.Rewrite(content, target, embedded, Lines(embeddedRecords, embeddedLine)); }
                     catch (AltevioFormatException ex) { embedNote = ex.Message; }
                     if (rewritten is not null)
                     {

@@ -244,7 +244,7 @@ internal static class Pdf
         var ncols = IntOf(columns);
         // Each row is a filter byte plus Columns data bytes. Example: Columns 4 needs a length
         // that is a multiple of 5.
-        if (ncols < 1 || ncols > MaxInflate || (BigInteger)raw.Length % (ncols + 1) != 0)
+        if (ncols < 1 || ncols > MaxInflate || raw.Length % (ncols + 1) != 0)
             throw new ProfileError("Malformed predicted cross-reference stream");
         if (raw.Length == 0)
             return raw;
@@ -462,18 +462,18 @@ internal static class Pdf
             // literal string
             if (ch == 0x28)
             {
-                var depthC = 1;
+                var parenDepth = 1;
                 pos++;
-                while (pos < _end && depthC != 0)
+                while (pos < _end && parenDepth != 0)
                 {
                     var c = d[pos++];
                     // A backslash skips the next byte, so escaped parentheses don't change the
                     // nesting count.
                     if (c == 0x5c) pos++;
-                    else if (c == 0x28) depthC++;
-                    else if (c == 0x29) depthC--;
+                    else if (c == 0x28) parenDepth++;
+                    else if (c == 0x29) parenDepth--;
                 }
-                if (depthC != 0)
+                if (parenDepth != 0)
                     throw new ProfileError("Unterminated PDF string");
                 return (PdfString.Empty, pos);
             }
@@ -506,8 +506,7 @@ internal static class Pdf
                 // followed by more tokens.
                 if (text.All(ch => ch is >= '0' and <= '9'))
                 {
-                    var ref_ = MatchRef(d, ne, _end);
-                    if (ref_ is { } r)
+                    if (MatchRef(d, ne, _end) is { } r)
                         return (new PdfRef(BigInteger.Parse(text), r.Num), r.Next);
                     return (BigInteger.Parse(text), ne);
                 }
@@ -557,9 +556,7 @@ internal static class Pdf
             var d = _d;
             if (!(offBig > 0 && offBig < _anchor))
                 throw new ProfileError("Cross-reference offset outside the PDF or not at an object boundary");
-            var off = (int)offBig;
-
-            var start = off;
+            var start = (int)offBig;
             while (start < _anchor && IsWs(d[start])) start++;
             // The offset may land on leading whitespace or on the first digit. In both cases the
             // byte before the header must be whitespace, so an offset can't point into the middle
@@ -585,21 +582,21 @@ internal static class Pdf
                 // The /Length object is resolved with resolveLength off. If it is itself a stream
                 // with an indirect /Length, that reference stays a PdfRef and fails the integer
                 // check below.
-                if (len is PdfRef ref_ && resolveLength)
+                if (len is PdfRef lengthRef && resolveLength)
                 {
-                    if (!view.TryGetValue(ref_.Num, out var ent) || ent.Kind != 1)
+                    if (!view.TryGetValue(lengthRef.Num, out var ent) || ent.Kind != 1)
                         throw new ProfileError("PDF stream /Length refers to a missing object");
-                    len = ObjectAt(ent.A, ref_.Num, ent.B, view, resolveLength: false).Value;
+                    len = ObjectAt(ent.A, lengthRef.Num, ent.B, view, resolveLength: false).Value;
                 }
                 if (len is not BigInteger lb || lb < 0)
                     throw new ProfileError("PDF stream /Length must be a non-negative integer");
                 // Data starts right after the stream EOL. Example: "stream\r\n" at 100 gives e =
                 // 108, and /Length 50 puts the data at 108..158. Whitespace may follow before
                 // endstream.
-                var slen = e + lb;
-                if (slen > _anchor)
+                var streamEnd = e + lb;
+                if (streamEnd > _anchor)
                     throw new ProfileError("PDF stream extends past the end of the file");
-                pos = (int)slen;
+                pos = (int)streamEnd;
                 streamData = (e, pos);
                 while (pos < _anchor && IsWs(d[pos])) pos++;
                 if (!_p.At(pos, "endstream"))
@@ -630,18 +627,18 @@ internal static class Pdf
                 i = sh.End;
                 // The size check comes before any entries are read. Each entry takes 20 bytes, so
                 // count * 20 must fit before the anchor.
-                if ((BigInteger)table.Count + sh.Count > MaxEntries || i + sh.Count * 20 > _anchor)
+                if (table.Count + sh.Count > MaxEntries || i + sh.Count * 20 > _anchor)
                     throw new ProfileError("Cross-reference table too large");
                 for (var k = 0; k < (int)sh.Count; k++)
                 {
                     // An entry is exactly 20 bytes: a 10-digit offset, a space, a 5-digit
                     // generation, a space, 'n' or 'f', then " \r", " \n" or "\r\n".
-                    var lead = i + 20 <= d.Length && AllDigits(d, i, 10) && d[i + 10] == 32
+                    var wellFormed = i + 20 <= d.Length && AllDigits(d, i, 10) && d[i + 10] == 32
                         && AllDigits(d, i + 11, 5) && d[i + 16] == 32
                         && (d[i + 17] == 0x6e || d[i + 17] == 0x66)
                         && (d[i + 18] == 32 && (d[i + 19] == 13 || d[i + 19] == 10)
                             || d[i + 18] == 13 && d[i + 19] == 10);
-                    if (!lead || table.ContainsKey(sh.First + k))
+                    if (!wellFormed || table.ContainsKey(sh.First + k))
                         throw new ProfileError("Malformed cross-reference entry");
                     // Free entries keep no offset or generation. Only in-use entries become kind 1
                     // with an offset and a generation.
@@ -672,8 +669,7 @@ internal static class Pdf
             var (val, n, streamData) = ObjectAt(off, null, null, [], resolveLength: false);
             if (streamData is not { } sd || val is not PdfDict hd || !NameIs(hd.Get("Type"), "XRef"))
                 throw new ProfileError("startxref does not point to a cross-reference stream");
-            byte[] data;
-            data = [.. _d[sd.Item1..sd.Item2]];
+            byte[] data = [.. _d[sd.Item1..sd.Item2]];
             object? filter = hd.Has("Filter") ? hd.Get("Filter") : null;
             if (filter is List<object> l && l.Count == 1)
                 filter = l[0];
@@ -689,16 +685,16 @@ internal static class Pdf
             if (wv is not List<object> w || w.Count != 3 || !w.All(v => IsInt(v) && IntOf(v) >= 0 && IntOf(v) <= 8) || !IsInt(sv))
                 throw new ProfileError("Malformed cross-reference stream /W or /Size");
             object? iv = hd.Has("Index") ? hd.Get("Index") : new List<object> { BigInteger.Zero, sv! };
-            if (iv is not List<object> idx || idx.Count % 2 != 0 || !idx.All(i2 => IsInt(i2) && IntOf(i2) >= 0))
+            if (iv is not List<object> idx || idx.Count % 2 != 0 || !idx.All(v => IsInt(v) && IntOf(v) >= 0))
                 throw new ProfileError("Malformed cross-reference stream /Index");
             var widths = w.Select(x => (int)IntOf(x)).ToArray();
             var rowLen = widths.Sum();
-            BigInteger conLen = 0;
-            for (var k = 1; k < idx.Count; k += 2) conLen += IntOf(idx[k]);
+            BigInteger entryCount = 0;
+            for (var k = 1; k < idx.Count; k += 2) entryCount += IntOf(idx[k]);
             // Example: /W [1 2 1] gives 4-byte rows, and /Index [0 3 10 2] gives 5 entries, so the
             // decoded data must be exactly 20 bytes. All-zero widths are rejected.
-            if (rowLen == 0 || conLen > MaxEntries ||
-                data.Length != rowLen * conLen)
+            if (rowLen == 0 || entryCount > MaxEntries ||
+                data.Length != rowLen * entryCount)
                 throw new ProfileError("Cross-reference stream length does not match /W and /Index");
             var table = new Dictionary<BigInteger, Entry>();
             var at = 0;
@@ -861,8 +857,7 @@ internal static class Pdf
                 ?? throw new ProfileError("Object stream without stream data");
             if (hd.Has("Extends"))
                 throw new ProfileError("Extended object streams are not supported");
-            byte[] member;
-            member = _d[streamData.Item1..streamData.Item2];
+            byte[] data = _d[streamData.Item1..streamData.Item2];
             object? filter = hd.Has("Filter") ? hd.Get("Filter") : null;
             if (filter is List<object> l && l.Count == 1)
                 filter = l[0];
@@ -870,19 +865,19 @@ internal static class Pdf
             if (dp is List<object> dl && dl.Count == 1)
                 dp = dl[0];
             if (NameIs(filter, "FlateDecode"))
-                member = Inflate(member, dp);
+                data = Inflate(data, dp);
             else if (filter is not null and not PdfNull)
                 throw new ProfileError("Unsupported object stream filter");
-            totalInflated += member.Length;
+            totalInflated += data.Length;
             if (totalInflated > MaxInflate)
                 throw new ProfileError("Object stream too large");
             if (hd.Get("N") is not BigInteger { Sign: >= 0 } bn || bn > MaxEntries)
                 throw new ProfileError("Malformed object stream /N");
-            if (hd.Get("First") is not BigInteger { Sign: >= 0 } bf || bf > member.Length)
+            if (hd.Get("First") is not BigInteger { Sign: >= 0 } bf || bf > data.Length)
                 throw new ProfileError("Malformed object stream /First");
             var n = (int)bn;
             var first = (int)bf;
-            var p = new Parser(member, first);
+            var p = new Parser(data, first);
             var pos = 0;
             var members = new List<(BigInteger Num, int Offset)>();
             var seenNums = new HashSet<BigInteger>();
@@ -898,7 +893,7 @@ internal static class Pdf
                 // Member offsets are relative to /First. Example: /First 20 and offset 15 put the
                 // object at decoded byte 35.
                 var obji = first + pOff;
-                if (obji >= member.Length)
+                if (obji >= data.Length)
                     throw new ProfileError("Object stream entry offset out of bounds");
                 var oi = (int)pOff;
                 // Offsets must be strictly increasing, so each member's span runs up to the next
@@ -912,19 +907,19 @@ internal static class Pdf
                 pos = afterOff;
             }
             // Only whitespace and comments may sit between the last header pair and /First.
-            var headerEnd = new Parser(member, first).Skip(pos);
+            var headerEnd = new Parser(data, first).Skip(pos);
             if (headerEnd != first)
                 throw new ProfileError("Unexpected trailing data in object stream header");
             if (n == 0)
             {
-                if (new Parser(member, member.Length).Skip(first) != member.Length)
+                if (new Parser(data, data.Length).Skip(first) != data.Length)
                     throw new ProfileError("Unexpected data in empty object stream");
             }
             else
             {
                 if (members[0].Offset > first)
                 {
-                    var firstEnd = new Parser(member, members[0].Offset).Skip(first);
+                    var firstEnd = new Parser(data, members[0].Offset).Skip(first);
                     if (firstEnd != members[0].Offset)
                         throw new ProfileError("Unexpected data before first object in object stream");
                 }
@@ -934,8 +929,8 @@ internal static class Pdf
                     // The last member runs to the end of the decoded data. Each member is parsed
                     // with its span as the end bound and must fill the span apart from whitespace
                     // and comments.
-                    var endObj = k + 1 < n ? members[k + 1].Offset : member.Length;
-                    var mp = new Parser(member, endObj);
+                    var endObj = k + 1 < n ? members[k + 1].Offset : data.Length;
+                    var mp = new Parser(data, endObj);
                     var (v, after) = mp.Value(startObj, 0);
                     if (mp.Skip(after) != endObj)
                         throw new ProfileError("Unexpected trailing data in object stream object");
