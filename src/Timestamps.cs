@@ -131,7 +131,7 @@ internal static class Timestamps
     public static byte[] Imprint(byte[] token)
     {
         // Reads the imprint without checking the signature.
-        try { return Info(token).Item2.Hashed; }
+        try { return Info(token).Time.Hashed; }
         catch (AltevioEvidenceException) { throw; }
         catch (Exception error) when (error is AsnContentException or FormatException or ArgumentException or InvalidOperationException or OverflowException)
         {
@@ -168,8 +168,7 @@ internal static class Timestamps
             AsnReader set = signedData.ReadSetOf(skipSortOrderValidation: true);
             while (set.HasData) signerInfos.Add(set.ReadEncodedValue().ToArray());
         }
-        TstInfo time = ParseTstInfo(content);
-        return (signerInfos, time);
+        return (signerInfos, ParseTstInfo(content));
     }
 
     private static TstInfo ParseTstInfo(byte[] data)
@@ -271,12 +270,12 @@ internal static class Timestamps
                 string algorithm_id = id.ReadSequence().ReadObjectIdentifier(); HashAlgorithmName named;
                 // Any other hash throws FormatException, which Validate turns into an "Unusable
                 // RFC 3161 evidence" error.
-                hash = algorithm_id == "1.3.14.3.2.26" ? HashAlgorithmName.SHA1 : Sha2.TryGetValue(algorithm_id, out named) ? named : throw new System.FormatException("Unsupported ESS hash algorithm " + algorithm_id);
+                hash = algorithm_id == "1.3.14.3.2.26" ? HashAlgorithmName.SHA1 : Sha2.TryGetValue(algorithm_id, out named) ? named : throw new FormatException("Unsupported ESS hash algorithm " + algorithm_id);
             }
-            byte[] certificate = id.ReadOctetString(); byte[] issuer = null; BigInteger? serial = null; bool explicitSerial = false;
+            byte[] certificate = id.ReadOctetString(); byte[] issuer = null; BigInteger? serial = null; bool hasIssuerSerial = false;
             if (id.HasData)
             {
-                explicitSerial = true; AsnReader issuerSerial = id.ReadSequence();
+                hasIssuerSerial = true; AsnReader issuerSerial = id.ReadSequence();
                 AsnReader names = issuerSerial.ReadSequence(); int names_count = 0;
                 // Only a directoryName [4] is kept as the issuer.
                 while (names.HasData) { names_count++; if (names.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 4, true))) issuer = names.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 4)).ReadEncodedValue().ToArray(); else names.ReadEncodedValue(); }
@@ -287,7 +286,7 @@ internal static class Timestamps
                 if (issuerSerial.HasData) issuerSerial.ReadEncodedValue();
             }
             id.ThrowIfNotEmpty();
-            result.Add(new EssId(hash, certificate, issuer, serial, explicitSerial));
+            result.Add(new EssId(hash, certificate, issuer, serial, hasIssuerSerial));
         }
         return result;
     }
@@ -584,7 +583,7 @@ internal static class Timestamps
         // Together with the Reverse below, this shows names whose last attribute is Country in
         // encoded order, and all others reversed. Encoded C, O, CN becomes "Common Name: …,
         // Organization: …, Country: …".
-        if (last_type == "Country") display = display.AsEnumerable().Reverse();
+        if (last_type == "Country") display = display.Reverse();
         List<string> values = display.Select(static d => $"{d.Item1}: {Humanize(d.Item2)}").ToList();
         // A semicolon separates the fields when any rendered field already contains a comma.
         var separator = values.Any(static e => e.Contains(',')) ? "; " : ", ";
@@ -599,18 +598,18 @@ internal static class Timestamps
         try
         {
             AsnReader raw = new AsnReader(query, AsnEncodingRules.BER);
-            AsnReader imprint = raw.ReadSequence(); raw.ThrowIfNotEmpty();
-            BigInteger queryVersion = imprint.ReadInteger();
-            AsnReader inner = imprint.ReadSequence();
-            string digestAlgorithm = inner.ReadSequence().ReadObjectIdentifier();
-            byte[] hashed = inner.ReadOctetString();
+            AsnReader request = raw.ReadSequence(); raw.ThrowIfNotEmpty();
+            BigInteger queryVersion = request.ReadInteger();
+            AsnReader imprint = request.ReadSequence();
+            string digestAlgorithm = imprint.ReadSequence().ReadObjectIdentifier();
+            byte[] hashed = imprint.ReadOctetString();
             string queryPolicy = null; BigInteger? queryNonce = null; bool queryCertReq = false;
-            if (imprint.HasData && imprint.PeekTag().HasSameClassAndValue(Asn1Tag.ObjectIdentifier)) queryPolicy = imprint.ReadObjectIdentifier();
-            if (imprint.HasData && imprint.PeekTag().HasSameClassAndValue(Asn1Tag.Integer)) queryNonce = imprint.ReadInteger();
-            if (imprint.HasData && imprint.PeekTag().HasSameClassAndValue(Asn1Tag.Boolean)) queryCertReq = imprint.ReadBoolean();
+            if (request.HasData && request.PeekTag().HasSameClassAndValue(Asn1Tag.ObjectIdentifier)) queryPolicy = request.ReadObjectIdentifier();
+            if (request.HasData && request.PeekTag().HasSameClassAndValue(Asn1Tag.Integer)) queryNonce = request.ReadInteger();
+            if (request.HasData && request.PeekTag().HasSameClassAndValue(Asn1Tag.Boolean)) queryCertReq = request.ReadBoolean();
             // A trailing request field such as extensions is skipped.
-            if (imprint.HasData) imprint.ReadEncodedValue();
-            imprint.ThrowIfNotEmpty();
+            if (request.HasData) request.ReadEncodedValue();
+            request.ThrowIfNotEmpty();
             var outer = new AsnReader(response, AsnEncodingRules.BER);
             AsnReader envelope = outer.ReadSequence(); outer.ThrowIfNotEmpty();
             BigInteger status = envelope.ReadSequence().ReadInteger();
@@ -621,11 +620,11 @@ internal static class Timestamps
             byte[] tokenBytes = envelope.ReadEncodedValue().ToArray();
             envelope.ThrowIfNotEmpty();
             // Only TSTInfo is parsed here; no signature or chain check is done in this method.
-            TstInfo token = Info(tokenBytes).Item2;
+            TstInfo tstInfo = Info(tokenBytes).Time;
             // The query must be one this code builds: version 1, certReq, a nonce echoed by the
             // token, and a SHA-512 imprint of this target. If a policy was requested, the token's
             // policy must equal it.
-            if (queryVersion != 1 || !queryCertReq || queryNonce == null || queryNonce != token.Nonce || digestAlgorithm != Sha512Oid || !B.Eq(hashed, SHA512.HashData(target)) || (queryPolicy != null && queryPolicy != token.Policy))
+            if (queryVersion != 1 || !queryCertReq || queryNonce == null || queryNonce != tstInfo.Nonce || digestAlgorithm != Sha512Oid || !B.Eq(hashed, SHA512.HashData(target)) || (queryPolicy != null && queryPolicy != tstInfo.Policy))
                 throw new AltevioEvidenceException("Timestamp request, response nonce, policy or selected signature does not match");
             return tokenBytes;
         }

@@ -1,14 +1,4 @@
-using System.Formats.Asn1;
-using System.Net.Http;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Numerics;
-using System.Security.Cryptography;
-using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.RegularExpressions;
-using B = System.Text.Encoding;
-using R = System.Text.RegularExpressions.Regex;
 
 namespace Altevio;
 
