@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using static Altevio.B;
-
 namespace Altevio
 {
     /// <summary>
